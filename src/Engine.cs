@@ -11,6 +11,8 @@ namespace TorvaRix.FireChanger {
 /// Pairing the PID with its start time keeps a reused PID from matching.
 /// </summary>
 sealed class ClientIdentity{internal int Pid;internal int Session;internal long Started;internal string Target,Path,Arguments;internal string Key=>Pid+":"+Started;}
+interface IClientRuntime{bool Current(ClientIdentity client);void Stop(ClientIdentity client);ClientIdentity Start(ClientIdentity client);}
+interface IBackgroundChange{bool Changed{get;}void Apply();void Rollback();}
 static class ApplyEngine {
  internal static void Verify(string stage,ClientIdentity client,IClientRuntime runtime,Func<bool> allowed,Func<string> blockReason,Action<string> log){try{var blocked=blockReason==null?null:blockReason();if(blocked!=null)throw new IOException(blocked);if(!allowed())throw new IOException("보호조건 검사에서 적용 허용하지 않음");if(!runtime.Current(client))throw new IOException("대상 PID/시작시간/실행 경로/세션 변경 또는 종료: PID "+client.Pid);}catch(Exception x){log(stage+" 검사 실패: "+x);throw;}}
  /// <summary>

@@ -149,8 +149,8 @@ namespace TorvaRix.FireChanger {
         }
         internal static string UserMessage(string message) {
             if ((message ?? "").StartsWith("지원하지 않는 옵션:", StringComparison.Ordinal)) return "실행 옵션을 확인하지 못했습니다. 실행 방법을 확인한 뒤 다시 시도하세요.";
-            // Only messages containing one of these terms are shown to the user, after passing
-            // through SafeMessage. Anything else becomes a generic prompt.
+            // Messages naming one of these internal run conditions become a generic prompt, so
+            // the user never sees them. Anything else is shown after passing through SafeMessage.
             return !new[] { "Apply.exe", "SuperFlag", "DsClient", "DsShot", "실행 조건", "실행조건", "재시작 제한", "30초", "10분",
                 "0.5초", "프로세스 시작 이벤트", "대기 중 차단", "검사 실패", "보호조건 검사", "공통 정책", "설정 파일 삭제",
                 "설정 파일 내용 변경", "원본 이미지 삭제", "원본 이미지 해시 변경", "PID/시작시간/실행 경로/세션" }

@@ -147,7 +147,7 @@ namespace TorvaRix.FireChanger {
         /// Any exception from the action is logged and shown, and is not rethrown.
         /// </summary>
         Button AddButton(Control parent,string text,Action action){var button=new Button{Text=text,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,MinimumSize=new Size(112,34),Padding=new Padding(10,4,10,4),Margin=new Padding(0,0,8,0),FlatStyle=FlatStyle.Flat,BackColor=Color.White,ForeColor=Ink};button.FlatAppearance.BorderColor=Color.FromArgb(198,210,227);button.Click+= delegate { try{ action(); } catch(Exception ex){ SetActivity(UserActivity.Failure("설정 작업",ex,false)); MessageBox.Show(LatestActivity.Display,Text,MessageBoxButtons.OK,MessageBoxIcon.Error);} }; parent.Controls.Add(button); return button;}
-        void InitializeSelections() {}
+        void InitializeSelections() {tabs.SelectedIndex=0;if(grid.Rows.Count>0)grid.CurrentCell=grid.Rows[0].Cells[0];RefreshPreview();}
         /// <summary>
         /// This check expects seat 1 to select "배경A.jpg". Toggling enabled must set dirty, and
         /// restoring it must clear dirty again. The Ctrl+S step performs a real local save.
