@@ -310,9 +310,13 @@ namespace TorvaRix.FireChanger {
             byte[] original = Picture(fire, Color.Gray), wanted = ApplyEngine.Jpeg(File.ReadAllBytes(Path.Combine(dir, "Fire", "seat.png")));
             Process first = StartClient(client);
             try {
+                Thread.Sleep(200);
+                var runtime = new WindowsClients();
+                ClientIdentity found = WindowsClients.Find();
+                Check(found != null && found.Pid == first.Id && found.Path == Path.Combine(client, "Geto") && runtime.Current(found), "the stand-in found as the client");
                 long mark = LogLength();
                 using (var monitor = new Monitor(dir, false)) Check(monitor.Run(delegate { }) == 0, "result 0");
-                Check(first.HasExited, "the client was stopped");
+                Check(first.HasExited && !runtime.Current(found) && runtime.Current(WindowsClients.Find()), "the client was stopped, the restarted one runs");
                 Check(File.ReadAllBytes(fire).SequenceEqual(wanted), "Images/Fire.jpg holds the seat's JPEG");
                 Check(File.ReadAllBytes(Path.Combine(client, "shown.jpg")).SequenceEqual(wanted), "the restarted client shows it");
                 Check(Directory.GetFiles(Path.Combine(dir, "Backup", "Background"), "*.bak", SearchOption.AllDirectories).Any(f => File.ReadAllBytes(f).SequenceEqual(original)), "original kept under Backup\\Background");
@@ -322,7 +326,7 @@ namespace TorvaRix.FireChanger {
                 mark = LogLength();
                 using (var monitor = new Monitor(dir, false)) Check(monitor.Run(delegate { }) == 0 && LogSince(mark).Contains("이미 동일"), "run again: already the same");
             } finally {
-                foreach (Process client2 in Process.GetProcessesByName(WindowsClients.ProcessName)) using (client2) { client2.Kill(); client2.WaitForExit(5000); }
+                foreach (Process running in Process.GetProcessesByName(WindowsClients.ProcessName)) using (running) { running.Kill(); running.WaitForExit(5000); }
             }
         }
         /// <summary>Starts a watcher on another thread and returns once it waits for a client.</summary>
