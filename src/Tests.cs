@@ -93,7 +93,6 @@ namespace TorvaRix.FireChanger {
         static object Call(object target, string method, params object[] args) {
             return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
         }
-        static object Field(object target, string name) { return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target); }
         static SettingsForm Open(string directory, bool managed, string product = null) {
             var form = new SettingsForm(directory, managed, product);
             form.Show(); Application.DoEvents();
