@@ -299,28 +299,34 @@ namespace TorvaRix.FireChanger {
             Storage.Save(dir, config);
             return dir;
         }
-        static Process StartClient(string folder) {
+        /// <summary>
+        /// Starts the stand-in as a seat PC has it, not as this process's child: through a shell
+        /// that prints its PID and reaps it once it is ended.
+        /// </summary>
+        static Process StartClient(string folder, out int pid) {
             string exe = Path.Combine(folder, "Geto");
             File.Copy(Path.Combine(scratch, "Geto"), exe);
-            return Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false, WorkingDirectory = folder });
+            Process shell = Process.Start(new ProcessStartInfo("/bin/sh", "-c '\"$0\" & echo $!; wait' \"" + exe + "\"") { UseShellExecute = false, WorkingDirectory = folder, RedirectStandardOutput = true });
+            pid = int.Parse(shell.StandardOutput.ReadLine());
+            return shell;
         }
         static void WatchAppliesAndRestarts() {
             string root = Folder("watch"), dir = WatchSettings(root), client = Path.Combine(root, "Client"), fire = Path.Combine(client, "Images", "Fire.jpg");
             byte[] original = Picture(fire, Color.Gray), wanted = ApplyEngine.Jpeg(File.ReadAllBytes(Path.Combine(dir, "Fire", "seat.png")));
-            Process first = StartClient(client);
+            Process shell = StartClient(client, out int first);
             try {
                 Thread.Sleep(200);
                 var runtime = new WindowsClients();
                 ClientIdentity found = WindowsClients.Find();
-                Check(found != null && found.Pid == first.Id && found.Path == Path.Combine(client, "Geto") && runtime.Current(found), "the stand-in found as the client");
+                Check(found != null && found.Pid == first && found.Path == Path.Combine(client, "Geto") && runtime.Current(found), "the stand-in found as the client");
                 long mark = LogLength();
                 using (var monitor = new Monitor(dir, false)) Check(monitor.Run(delegate { }) == 0, "result 0");
-                Check(first.HasExited && !runtime.Current(found) && runtime.Current(WindowsClients.Find()), "the client was stopped, the restarted one runs");
+                Check(shell.WaitForExit(5000) && !runtime.Current(found) && runtime.Current(WindowsClients.Find()), "the client was stopped, the restarted one runs");
                 Check(File.ReadAllBytes(fire).SequenceEqual(wanted), "Images/Fire.jpg holds the seat's JPEG");
                 Check(File.ReadAllBytes(Path.Combine(client, "shown.jpg")).SequenceEqual(wanted), "the restarted client shows it");
                 Check(Directory.GetFiles(Path.Combine(dir, "Backup", "Background"), "*.bak", SearchOption.AllDirectories).Any(f => File.ReadAllBytes(f).SequenceEqual(original)), "original kept under Backup\\Background");
                 string log = LogSince(mark);
-                foreach (string line in new[] { "감지 실행 정보", "단발 실행 준비", "감지 대상 확인 · Geto PID " + first.Id, "동일 사용자 확인 · 세션", "원본 배경 적용 · PID " + first.Id, "재실행 생존 확인", "단발 작업 완료" })
+                foreach (string line in new[] { "감지 실행 정보", "단발 실행 준비", "감지 대상 확인 · Geto PID " + first, "동일 사용자 확인 · 세션", "원본 배경 적용 · PID " + first, "재실행 생존 확인", "단발 작업 완료" })
                     Check(log.Contains(line), "log holds " + line);
                 mark = LogLength();
                 using (var monitor = new Monitor(dir, false)) Check(monitor.Run(delegate { }) == 0 && LogSince(mark).Contains("이미 동일"), "run again: already the same");

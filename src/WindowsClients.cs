@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 
 namespace TorvaRix.FireChanger {
     /// <summary>
@@ -39,7 +40,11 @@ namespace TorvaRix.FireChanger {
         public void Stop(ClientIdentity client) {
             using (Process process = Process.GetProcessById(client.Pid)) {
                 process.Kill();
-                if (!process.WaitForExit(10000)) throw new IOException("대상 종료 확인 실패 · PID " + client.Pid);
+                // Polled: under Mono, WaitForExit on a process this runtime did not start returns false at once.
+                for (int waited = 0; !process.HasExited; waited += 100) {
+                    if (waited >= 10000) throw new IOException("대상 종료 확인 실패 · PID " + client.Pid);
+                    Thread.Sleep(100);
+                }
             }
         }
         /// <summary>
