@@ -27,7 +27,7 @@ namespace TorvaRix.FireChanger {
             AppContext.SetSwitch("Switch.System.IO.UseLegacyPathHandling", false);
             AppContext.SetSwitch("Switch.System.IO.BlockLongPaths", false);
             string directory = Storage.DefaultDirectory(AppDomain.CurrentDomain.BaseDirectory), selfTest = null, guiSmoke = null, readyName = null;
-            bool settings = false, watch = false, once = false, stop = false, settingsDirGiven = false, standalone = false, managed = false;
+            bool settings = false, watch = false, stop = false, settingsDirGiven = false, standalone = false, managed = false;
             string expectedSid = null;
             int expectedSession = -1;
             try {
