@@ -45,9 +45,6 @@ namespace TorvaRix.FireChanger {
             productDirectory=Path.GetFullPath(executableDirectory??AppDomain.CurrentDomain.BaseDirectory);
             directory=Path.GetFullPath(directory); this.directory=directory; this.managed=managed;
             config=Storage.LoadForEditor(directory,managed,productDirectory,out diskBaseline,out legacyImages); baseline=Storage.Bytes(config);
-            // The constructor's lambdas capture this parameter, so it holds the same full path as
-            // the field.
-            directory=this.directory;
             AutoScaleMode=AutoScaleMode.Font; AutoScaleDimensions=new SizeF(7F,17F); Font=new Font("맑은 고딕",9.5F); ForeColor=Ink; BackColor=Paper; Text="관리프로그램 배경 변경 · "+Program.Version+" · 빌드 "+Program.DevelopmentBuild;ClientSize=new Size(920,610);MinimumSize=new Size(800,540);StartPosition=FormStartPosition.CenterScreen;
             var layout=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=5,Margin=Padding.Empty,Padding=Padding.Empty}; layout.RowStyles.Add(new RowStyle(SizeType.Absolute,48)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute,30)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute,30)); layout.RowStyles.Add(new RowStyle(SizeType.Percent,100));layout.RowStyles.Add(new RowStyle(SizeType.Absolute,48));
             var header=new Label{Dock=DockStyle.Fill,Text="  관리프로그램 배경 변경",Font=new Font(Font.FontFamily,12,FontStyle.Bold),BackColor=Navy,ForeColor=Color.White,TextAlign=ContentAlignment.MiddleLeft,Margin=Padding.Empty};
